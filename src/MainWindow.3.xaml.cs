@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace ModelViewer;
+
+public partial class MainWindow : Window
+{
+}
