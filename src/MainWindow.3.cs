@@ -555,7 +555,7 @@ public partial class MainWindow : Window
         {
             // Transforming the default point maps the part's local origin (0,0,0) into world
             // space.
-            Point3D origin = single.World.Transform(default);
+            Point3D origin = single.World.Transform(new Point3D());
             ObjectInfo.Text += $"\nAssembled XYZ origin  {origin.X:G4}, {origin.Y:G4}, {origin.Z:G4}";
         }
         ObjectInfo.Text += "\n" + scene!.CoordinateDescription;

@@ -12,7 +12,6 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Media3D;
 using System.Windows.Threading;
-using Assimp;
 
 namespace ModelViewer;
 
@@ -565,7 +564,7 @@ internal static class MeasurementMath
     /// gives 254 × 0.001 / 0.0254 = 10. A scale of zero or below leaves the value in model units.
     /// </summary>
     public static double ConvertLength(double value, double sourceScale, MeasurementUnit unit)
-        => unit == MeasurementUnit.Source || sourceScale <= 0 ? value : value * (sourceScale / Metres[(int)unit]);
+        => unit == MeasurementUnit.Model || sourceScale <= 0 ? value : value * (sourceScale / Metres[(int)unit]);
 
     public static double Angle(Vector3D first, Vector3D second, bool unsigned)
     {
@@ -698,7 +697,7 @@ internal sealed class Measurement
     /// <summary>
     /// Bounds needs no picks, Edge one, a vertex-ray angle three, and every other mode two.
     /// </summary>
-    public int RequiredPicks => Mode == MeasurementMode.Bounds ? 0 : Mode == MeasurementMode.Edge ? 1 : Mode == MeasurementMode.Angle && AngleMode == MeasurementAngle.VertexRays ? 3 : 2;
+    public int RequiredPicks => Mode == MeasurementMode.Bounds ? 0 : Mode == MeasurementMode.Edge ? 1 : Mode == MeasurementMode.Angle && AngleMode == MeasurementAngle.Points ? 3 : 2;
     /// <summary>
     /// A bounds measurement is complete once Bounds is assigned; the pick list plays no part.
     /// </summary>

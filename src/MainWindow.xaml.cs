@@ -82,7 +82,7 @@ public partial class MainWindow {
 			if (snap != MeasurementSnap.Midpoint) {
 				segment = projection.NearestOnSegment(cursor, world.Transform(straightEdge.A), world.Transform(straightEdge.B), out edgeT);
 				if (segment < feature.Distance)
-					feature = new SnapCandidate(segment, straightEdge.A + (straightEdge.B - straightEdge.A) * edgeT, snap == MeasurementSnap.FeatureEdge ? snap : MeasurementSnap.LineProjection, straightEdge);
+					feature = new SnapCandidate(segment, straightEdge.A + (straightEdge.B - straightEdge.A) * edgeT, snap == MeasurementSnap.FeatureEdge ? snap : MeasurementSnap.NearestEdge, straightEdge);
 			}
 		}
 		// Point snaps (vertex, midpoint, face centre) win over an edge projection even when the

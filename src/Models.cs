@@ -386,9 +386,9 @@ sealed class SceneItem
     public readonly Rect3D Bounds;
     public bool Visible = true;
 
-    public SceneItem(string name, SceneItem parent, Matrix3D world, SceneMesh mesh, bool hasOriginalName)
+    public SceneItem(string name, SceneItem parent, Matrix3D world, SceneMesh mesh, bool hasAuthoredName)
     {
-        Name = name; HasOriginalName = hasOriginalName; Parent = parent; World = world; Mesh = mesh;
+        Name = name; HasOriginalName = hasAuthoredName; Parent = parent; World = world; Mesh = mesh;
         Bounds = Rect3D.Empty;
         // Without a mesh, Bounds stays empty.
         if (mesh != null) foreach (var point in mesh.Geometry.Positions)

@@ -116,7 +116,7 @@ internal sealed class ViewerScene
         {
             if (extension == ".fbx" &&
                 imported.Metadata.TryGetValue("UnitScaleFactor", out Metadata.Entry unitScale) &&
-                unitScale.Data is double factor)
+                unitScale.Data is float factor)
             {
                 // FBX UnitScaleFactor gives centimetres per unit. For example, 2.54 becomes 0.0254
                 // metres per unit.
@@ -160,14 +160,14 @@ internal sealed class ViewerScene
 
     private SceneItem AddNode(Node node, SceneItem? parent, SceneMesh?[] meshes)
     {
-        Assimp.Matrix4x4 local = node.Transform;
-        // Assimp keeps translation in A4, B4 and C4, while WPF uses row vectors with OffsetX,
+        System.Numerics.Matrix4x4 local = node.Transform;
+        // Assimp keeps translation in M14, M24 and M34, while WPF uses row vectors with OffsetX,
         // OffsetY and OffsetZ, so the matrix is passed in transposed.
         Matrix3D world = new(
-            local.A1, local.B1, local.C1, local.D1,
-            local.A2, local.B2, local.C2, local.D2,
-            local.A3, local.B3, local.C3, local.D3,
-            local.A4, local.B4, local.C4, local.D4);
+            local.M11, local.M21, local.M31, local.M41,
+            local.M12, local.M22, local.M32, local.M42,
+            local.M13, local.M23, local.M33, local.M43,
+            local.M14, local.M24, local.M34, local.M44);
         // Appending applies the local transform first and the parent's world transform after it.
         // Swapping the order would misplace nested nodes.
         if (parent is not null) world.Append(parent.World);
@@ -257,7 +257,7 @@ internal sealed class ViewerScene
             Vector3D normal = default;
             if (sourceIndex < mesh.Normals.Count)
             {
-                Assimp.Vector3D imported = mesh.Normals[sourceIndex];
+                System.Numerics.Vector3 imported = mesh.Normals[sourceIndex];
                 normal = new Vector3D(imported.X, imported.Y, imported.Z);
             }
             if (!IsFinite(normal) || normal.LengthSquared == 0)
@@ -272,7 +272,7 @@ internal sealed class ViewerScene
         return geometry;
     }
 
-    private static Point3D ToPoint(Assimp.Vector3D vector) =>
+    private static Point3D ToPoint(System.Numerics.Vector3 vector) =>
         new(vector.X, vector.Y, vector.Z);
 
     private static bool IsFinite(Vector3D vector)
