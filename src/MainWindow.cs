@@ -206,6 +206,7 @@ public partial class MainWindow : Window
                 case "Left": view.Yaw = -QuarterTurn; break;
                 case "Right": view.Yaw = QuarterTurn; break;
                 case "Top": view.Pitch = QuarterTurn; break;
+                case "Bottom": view.Pitch = -QuarterTurn; break;
             }
         }
 
@@ -234,8 +235,16 @@ public partial class MainWindow : Window
 
     private void Viewport_MouseDown(object sender, MouseButtonEventArgs e)
     {
-        // A second button pressed during a drag is ignored. Only left and right drags navigate.
-        if (scene == null || dragButton != null || (e.ChangedButton != MouseButton.Left && e.ChangedButton != MouseButton.Right)) return;
+        // A second button pressed during a drag is ignored. Left drags orbit; right and middle
+        // drags pan.
+        if (scene == null || dragButton != null || e.ChangedButton is not (MouseButton.Left or MouseButton.Right or MouseButton.Middle)) return;
+        // A left double-click fits the model instead of starting a drag.
+        if (e.ChangedButton == MouseButton.Left && e.ClickCount == 2)
+        {
+            FitToView();
+            e.Handled = true;
+            return;
+        }
         if (!ViewportSurface.CaptureMouse()) return;
         ViewportSurface.Focus();
         dragButton = e.ChangedButton;
@@ -257,7 +266,7 @@ public partial class MainWindow : Window
             (double)(Stopwatch.GetTimestamp() - lastDrag) / Stopwatch.Frequency < 0.075)
         {
             // Coasting replays the drag mode of the button that was released, orbit for left and
-            // pan for right.
+            // pan for right or middle.
             coastButton = dragButton!.Value;
             coastVelocity = dragVelocity;
             CommitCameraInput(true);
