@@ -353,8 +353,8 @@ readonly struct ViewportProjection
         Vector pixel = second - first; double pian = pixel.LengthSquared == 0 ? 0 : Math.Max(0, Math.Min(1, Vector.Multiply(cursor - first, pixel) / pixel.LengthSquared));
         // Under perspective, screen position is not linear along the segment, so this turns the
         // screen fraction into the 3D fraction of the visible piece. Example: depths 1 and 3 with
-        // a screen fraction of 0.5 give 0.5*3/(0.5+1.5) = 0.75.
-        double visible = perspective ? pian * secondDepth / (firstDepth * (1 - pian) + secondDepth * pian) : pian;
+        // a screen fraction of 0.5 give 0.5*1/(1.5+0.5) = 0.25.
+        double visible = perspective ? pian * firstDepth / (secondDepth * (1 - pian) + firstDepth * pian) : pian;
         parameter = from + (to - from) * visible;
         // Returns the squared pixel distance, or infinity when the segment is not visible.
         return (cursor - (first + pixel * pian)).LengthSquared;
