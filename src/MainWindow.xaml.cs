@@ -153,8 +153,10 @@ public partial class MainWindow {
 	void CancelMeasurementFeatures() {
 		if (featureRequest is null) return;
 		// Clearing the field as well as setting the flag also makes an already queued dispatcher
-		// callback discard its result.
+		// callback discard its result. The worker may still be extending the mesh's topology until
+		// it sees the flag, so the mesh drops it and a later hover starts from a fresh one.
 		featureRequest.Cancelled = true;
+		featureRequest.Mesh.MeasurementTopology = null;
 		featureRequest = null;
 	}
 
