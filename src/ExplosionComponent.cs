@@ -61,6 +61,8 @@ namespace ModelViewer
             // of the largest, so offsets along it are not divided by zero.
             Vector3D full = new Vector3D(Math.Max(half.X, extent / 4), Math.Max(half.Y, extent / 4), Math.Max(half.Z, extent / 4));
             bool automatic = axis.LengthSquared == 0;
+            if (!automatic)
+                axis.Normalize();
             Point3D first = components[0].Centre;
             bool significant = false;
             foreach (ExplosionComponent component in components)
@@ -78,8 +80,9 @@ namespace ModelViewer
                     continue;
                 }
                 significant |= Math.Abs(Vector3D.DotProduct(gap, axis)) > resolution;
-                // Example: axis (1, 0, 0), full.X 10 and relative.X 5 give Direction (0.5, 0, 0).
-                component.Direction = axis * (Vector3D.DotProduct(relative, axis) / Vector3D.DotProduct(full, axis));
+                // The divisor is full's half-extent along the axis. Example: axis (1, 0, 0), full.X 10
+                // and relative.X 5 give Direction (0.5, 0, 0).
+                component.Direction = axis * (Vector3D.DotProduct(relative, axis) / (Math.Abs(full.X * axis.X) + Math.Abs(full.Y * axis.Y) + Math.Abs(full.Z * axis.Z)));
             }
             if (!significant)
             {
