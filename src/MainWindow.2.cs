@@ -4,23 +4,10 @@ using System.Globalization;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
 using System.Windows.Input;
-using System.Windows.Media;
 using System.Windows.Media.Media3D;
-using System.Windows.Media.Animation;
 using System.Windows.Shapes;
 using System.Windows.Threading;
-using AssimpScene = Assimp.Scene;
-using Matrix3D = System.Windows.Media.Media3D.Matrix3D;
-using Point = System.Windows.Point;
-using WpfApp = System.Windows.Application;
-using WpfButton = System.Windows.Controls.Button;
-using WpfColor = System.Windows.Media.Color;
-using WpfMouse = System.Windows.Input.Mouse;
-using WpfPrimitives = System.Windows.Controls.Primitives;
-using WpfRectangle = System.Windows.Shapes.Rectangle;
-using Key = System.Windows.Input.Key;
 
 namespace ModelViewer;
 
@@ -484,7 +471,7 @@ public partial class MainWindow : Window
         if (!measureActive) return;
         measureHover = null;
         if (ViewportSurface.IsMouseOver)
-            QueueMeasurementHover(WpfMouse.GetPosition(Viewport));
+            QueueMeasurementHover(Mouse.GetPosition(Viewport));
     }
 
     private void QueueMeasurementHover(Point point)

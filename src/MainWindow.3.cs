@@ -6,17 +6,10 @@ using System.Diagnostics;
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
-using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Media3D;
-using System.Windows.Media.TextFormatting;
 using System.Windows.Shapes;
-using Point = System.Windows.Point;
-using Rect = System.Windows.Rect;
-using Size = System.Windows.Size;
-using MediaFont = System.Windows.Media.FontFamily;
 
 namespace ModelViewer;
 

@@ -1,17 +1,10 @@
 using System;
-using System.Collections.Concurrent;
-using System.Collections;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.Globalization;
-using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
 using System.Windows.Media;
-using System.Windows.Media.Animation;
 using System.Windows.Media.Media3D;
-using System.Windows.Threading;
 
 namespace ModelViewer;
 

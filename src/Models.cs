@@ -1,11 +1,8 @@
 using System;
-using System.Buffers;
-using System.Buffers.Binary;
 using System.Collections.Generic;
 using System.IO;
 using System.Windows;
 using System.Windows.Media.Media3D;
-using Colours = System.Windows.Media.Colors;
 
 namespace ModelViewer;
 
