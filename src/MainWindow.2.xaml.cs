@@ -584,8 +584,7 @@ public partial class MainWindow
     {
         // The import runs before any state is touched, so a failing import leaves the current
         // scene in place.
-        ViewerScene loaded = ViewerScene.Import(path);
-        scene = loaded;
+        scene = ViewerScene.Import(path);
         modelFile = System.IO.Path.GetFileName(path);
         // The radius is half the bounds diagonal, e.g. a 2×2×1 box gives 3/2 = 1.5.
         modelRadius = new Vector3D(scene.Bounds.SizeX, scene.Bounds.SizeY, scene.Bounds.SizeZ).Length / 2;

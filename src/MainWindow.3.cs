@@ -327,9 +327,7 @@ public partial class MainWindow : Window
 
     void SelectAt(Point point)
     {
-        bool displaySeeThrough = SurfaceOpacity.Value == 0;
-        SceneItem? item;
-        FindSurfaceHit(point, displaySeeThrough, out item);
+        FindSurfaceHit(point, SurfaceOpacity.Value == 0, out SceneItem? item);
         SetSelection(item, Keyboard.Modifiers.HasFlag(ModifierKeys.Control), revealInTree: true);
     }
 

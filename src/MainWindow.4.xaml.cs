@@ -187,10 +187,9 @@ public partial class MainWindow : Window
                 Segment(pick.Transform(pick.Edge.A, true), pick.Transform(pick.Edge.B, true), hover ? pens.Hover : pens.Strong);
             }
 
-            Point screen;
             // The marker is skipped when the point fails to project or lands off-screen, after the
             // face and edge are already drawn.
-            if (!Projection.Project(pick.Position(true), out screen) || !Projection.Screen.Contains(screen))
+            if (!Projection.Project(pick.Position(true), out Point screen) || !Projection.Screen.Contains(screen))
             {
                 return;
             }
@@ -228,13 +227,10 @@ public partial class MainWindow : Window
                 {
                     foreach (int triangle in region.Triangles)
                     {
-                        Point a;
-                        Point b;
-                        Point c;
                         // A triangle is dropped when any corner fails to project.
-                        if (Projection.Project(pick.Transform(topology.TrianglePoint(triangle, 0), true), out a)
-                            && Projection.Project(pick.Transform(topology.TrianglePoint(triangle, 1), true), out b)
-                            && Projection.Project(pick.Transform(topology.TrianglePoint(triangle, 2), true), out c))
+                        if (Projection.Project(pick.Transform(topology.TrianglePoint(triangle, 0), true), out Point a)
+                            && Projection.Project(pick.Transform(topology.TrianglePoint(triangle, 1), true), out Point b)
+                            && Projection.Project(pick.Transform(topology.TrianglePoint(triangle, 2), true), out Point c))
                         {
                             geometry.BeginFigure(a, true, true);
                             // Internal triangle edges are not stroked, so only the fill shows; the
@@ -255,10 +251,7 @@ public partial class MainWindow : Window
 
         public void Segment(Point3D a, Point3D b, Pen pen)
         {
-            Point pa;
-            Point pb;
-            double t, nx, ny, nz;
-            if (Projection.ProjectSegment(a, b, out pa, out pb, out t, out nx, out ny, out nz) && Clip(ref pa, ref pb, Projection.Screen))
+            if (Projection.ProjectSegment(a, b, out Point pa, out Point pb, out _, out _, out _, out _) && Clip(ref pa, ref pb, Projection.Screen))
             {
                 context.DrawLine(pen, pa, pb);
             }
@@ -266,10 +259,7 @@ public partial class MainWindow : Window
 
         public void Dimension(Point3D a, Point3D b, string label, double extension, bool dashed)
         {
-            Point first;
-            Point second;
-            double start, end, ny, nz;
-            if (!Projection.ProjectSegment(a, b, out first, out second, out start, out end, out ny, out nz))
+            if (!Projection.ProjectSegment(a, b, out Point first, out Point second, out double start, out double end, out _, out _))
             {
                 return;
             }
@@ -421,8 +411,7 @@ public partial class MainWindow : Window
 
         public void LabelAtWorld(Point3D anchor, string label, bool strong)
         {
-            Point screen;
-            if (Projection.Project(anchor, out screen))
+            if (Projection.Project(anchor, out Point screen))
             {
                 Label(screen, label, strong);
             }
@@ -735,7 +724,7 @@ internal sealed class Measurement
                 // Keeps only the first occurrence of each name, so the list reads in pick order.
                 if (!names.Contains(pick.ComponentName)) names.Add(pick.ComponentName);
             }
-            return string.Join(" / ", names.ToArray());
+            return string.Join(" / ", names);
         }
     }
 

@@ -2,8 +2,7 @@ namespace ModelViewer;
 
 public partial class MainWindow {
 	MeasurementPick FindMeasurePick(System.Windows.Point cursor) {
-		SceneItem part;
-		var hit = FindSurfaceHit(cursor, true, out part);
+		var hit = FindSurfaceHit(cursor, true, out SceneItem part);
 		if (hit is null) return null;
 		var points = part.Mesh.Geometry.Positions;
 		var first = points[hit.VertexIndex1];
