@@ -198,7 +198,7 @@ public partial class MainWindow : Window
     {
         explosionLabels.TryGetValue(component, out var label);
         // At most 80 labels are placed. Unnamed nodes never get one.
-        if (component.Visible && component.Node.HasOriginalName && labelLocations.Count < 80)
+        if (component.Visible && component.Node.HasAuthoredName && labelLocations.Count < 80)
         {
             var point = ProjectExplosionPoint(component.Centre + component.Offset, camera, right, up, back, width, height);
             // A NaN point from behind the camera fails Contains, so it gets no label.

@@ -655,7 +655,7 @@ internal sealed class MeasurementPick
         {
             SceneItem node = Part.Component.Node;
             // Falls back to the mesh name when the node has no name of its own.
-            return node.HasOriginalName ? node.Name : Part.Mesh.Name;
+            return node.HasAuthoredName ? node.Name : Part.Mesh.Name;
         }
     }
 }

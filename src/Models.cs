@@ -347,14 +347,14 @@ readonly struct ViewportProjection
         if (!ProjectSegment(a, b, out Point first, out Point second, out double from, out double to, out double firstDepth, out double secondDepth)) return double.PositiveInfinity;
         // The screen fraction is clamped to the segment; a zero-length projection uses its first
         // point.
-        Vector pixel = second - first; double pian = pixel.LengthSquared == 0 ? 0 : Math.Max(0, Math.Min(1, Vector.Multiply(cursor - first, pixel) / pixel.LengthSquared));
+        Vector pixel = second - first; double fraction = pixel.LengthSquared == 0 ? 0 : Math.Max(0, Math.Min(1, Vector.Multiply(cursor - first, pixel) / pixel.LengthSquared));
         // Under perspective, screen position is not linear along the segment, so this turns the
         // screen fraction into the 3D fraction of the visible piece. Example: depths 1 and 3 with
         // a screen fraction of 0.5 give 0.5*1/(1.5+0.5) = 0.25.
-        double visible = perspective ? pian * firstDepth / (secondDepth * (1 - pian) + firstDepth * pian) : pian;
+        double visible = perspective ? fraction * firstDepth / (secondDepth * (1 - fraction) + firstDepth * fraction) : fraction;
         parameter = from + (to - from) * visible;
         // Returns the squared pixel distance, or infinity when the segment is not visible.
-        return (cursor - (first + pixel * pian)).LengthSquared;
+        return (cursor - (first + pixel * fraction)).LengthSquared;
     }
 
     public bool MayIntersect(Rect3D bounds, Matrix3D world, Rect target)
@@ -374,7 +374,7 @@ readonly struct ViewportProjection
 sealed class SceneItem
 {
     public readonly string Name;
-    public readonly bool HasOriginalName;
+    public readonly bool HasAuthoredName;
     public readonly SceneItem Parent;
     public readonly Matrix3D World;
     public readonly SceneMesh Mesh;
@@ -385,7 +385,7 @@ sealed class SceneItem
 
     public SceneItem(string name, SceneItem parent, Matrix3D world, SceneMesh mesh, bool hasAuthoredName)
     {
-        Name = name; HasOriginalName = hasAuthoredName; Parent = parent; World = world; Mesh = mesh;
+        Name = name; HasAuthoredName = hasAuthoredName; Parent = parent; World = world; Mesh = mesh;
         Bounds = Rect3D.Empty;
         // Without a mesh, Bounds stays empty.
         if (mesh != null) foreach (var point in mesh.Geometry.Positions)
