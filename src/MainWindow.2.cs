@@ -504,7 +504,7 @@ public partial class MainWindow : Window
         if (hit is null)
         {
             if (featureRequest is not null) MeasureInstruction.Text = "Preparing mesh features. Select again when the snap indicator appears.";
-            else if (MeasureEdges || MeasureSnap.SelectedIndex == 1 || MeasureSnap.SelectedIndex == 3 || MeasureSnap.SelectedIndex == 4)
+            else if (MeasureEdges || (MeasurementSnap)MeasureSnap.SelectedIndex is MeasurementSnap.Vertex or MeasurementSnap.Midpoint or MeasurementSnap.NearestEdge)
                 MeasureInstruction.Text = "Move closer to a matching feature and look for the snap indicator.";
             return;
         }

@@ -108,8 +108,7 @@ public partial class MainWindow
         bool uniform = UniformToggle.IsChecked == true;
         // The edge budget is shared by all parts in one refresh. A part whose edges don't fit is
         // skipped and counted, but later, smaller parts can still use what remains.
-        const int edgeBudget = 90000;
-        int remainingEdges = edgeBudget;
+        int remainingEdges = EdgeGeometry.InstanceBudget;
         omittedEdges = 0;
         visibleParts = 0;
         hitParts.Clear();

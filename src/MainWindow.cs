@@ -276,7 +276,7 @@ public partial class MainWindow : Window
         if (isClick)
         {
             var position = e.GetPosition(Viewport);
-            if (measureActive && MeasureMode.SelectedIndex != 4 && (Keyboard.Modifiers & ModifierKeys.Control) == 0)
+            if (measureActive && ActiveMeasureMode != MeasurementMode.Bounds && (Keyboard.Modifiers & ModifierKeys.Control) == 0)
                 MeasureAt(position);
             else SelectAt(position);
         }

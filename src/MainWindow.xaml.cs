@@ -465,7 +465,7 @@ public partial class MainWindow {
 	void RenderMode_Changed(object sender, System.Windows.Controls.SelectionChangedEventArgs e) {
 		// Only indices 0–5 map to presets. Changes raised while a preset is being applied are
 		// ignored to avoid re-entry.
-		if (uiReady && !applyingRenderingPreset && RenderMode.SelectedIndex >= 0 && RenderMode.SelectedIndex < 6)
+		if (uiReady && !applyingRenderingPreset && RenderMode.SelectedIndex >= 0 && RenderMode.SelectedIndex < (int)RenderingPreset.Custom)
 			ApplyRenderingPreset((RenderingPreset)RenderMode.SelectedIndex);
 	}
 }
