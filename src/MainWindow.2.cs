@@ -210,14 +210,14 @@ public partial class MainWindow : Window
                     {
                         Text = component.Node.Name, FontSize = 11, TextTrimming = TextTrimming.CharacterEllipsis
                     };
-                    text.SetResourceReference(System.Windows.Controls.TextBlock.ForegroundProperty, "Text");
+                    text.SetResourceReference(TextBlock.ForegroundProperty, "Text");
                     label = new Border
                     {
                         Child = text, Padding = new Thickness(5, 2, 5, 2),
                         CornerRadius = new CornerRadius(3), MaxWidth = 210, BorderThickness = new Thickness(1)
                     };
-                    label.SetResourceReference(System.Windows.Controls.Border.BackgroundProperty, "ViewportHint");
-                    label.SetResourceReference(System.Windows.Controls.Border.BorderBrushProperty, "Border");
+                    label.SetResourceReference(Border.BackgroundProperty, "ViewportHint");
+                    label.SetResourceReference(Border.BorderBrushProperty, "Border");
                     explosionLabels.Add(component, label);
                     ExplosionLabelOverlay.Children.Add(label);
                 }
