@@ -1,7 +1,6 @@
 using Assimp;
 using Assimp.Unmanaged;
 using System.Windows.Media.Media3D;
-using Vector3D = System.Windows.Media.Media3D.Vector3D;
 
 namespace ModelViewer;
 
