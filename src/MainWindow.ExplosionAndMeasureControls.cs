@@ -282,7 +282,7 @@ public partial class MainWindow : Window
         MeasureSourceUnits.SelectedIndex = MeasureSpace.SelectedIndex = 0;
         MeasureCustomScale.Text = "";
         // Physical units are the default only when the model states its own scale.
-        MeasureUnits.SelectedIndex = scene!.MetresPerModelUnit > 0 ? 1 : 0;
+        MeasureUnits.SelectedIndex = (int)(scene!.MetresPerModelUnit > 0 ? MeasurementUnit.Millimetres : MeasurementUnit.Model);
         updatingMeasureControls = false;
         UpdateMeasureSource();
     }
@@ -332,7 +332,7 @@ public partial class MainWindow : Window
         // The unit choice is only reset when a scale becomes known or is lost. Switching between
         // two known scales keeps the user's unit.
         if (measureSourceScale <= 0 || !configured)
-            MeasureUnits.SelectedIndex = measureSourceScale > 0 ? 1 : 0;
+            MeasureUnits.SelectedIndex = (int)(measureSourceScale > 0 ? MeasurementUnit.Millimetres : MeasurementUnit.Model);
         UpdateMeasureReadouts();
         DrawMeasurements();
     }
